@@ -8,7 +8,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using ExitGames.Client.Photon;
 using HarmonyLib;
-using Photon.Realtime;
 using Photon.Voice;
 using Photon.Voice.Unity;
 
@@ -72,7 +71,7 @@ public static class VoicePatches
     public static void BuildFramePostfix(LoadBalancingTransport2 __instance, ref object __result)
     {
         if (!(__result is ByteArraySlice slice) ||
-            ((PhotonPeer)((LoadBalancingClient)__instance).LoadBalancingPeer).SerializationProtocolType
+            __instance.LoadBalancingPeer.SerializationProtocolType
             != SerializationProtocol.GpBinaryV16) return;
         var copy = new byte[slice.Count];
         Buffer.BlockCopy(slice.Buffer, slice.Offset, copy, 0, slice.Count);
