@@ -85,9 +85,8 @@ public static class VoicePatches
         {
             if (ev.Code == 203) // count per sender actor id
             {
-                int c;
-                framesFrom.TryGetValue(ev.Sender, out c);
-                framesFrom[ev.Sender] = c + 1;
+                framesFrom.TryGetValue(ev.Sender, out var count);
+                framesFrom[ev.Sender] = count + 1;
             }
             else if (ev.Code == 202)
             {
