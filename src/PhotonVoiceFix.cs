@@ -26,16 +26,16 @@ public class VoiceFixPlugin : BaseUnityPlugin
         LogStats = Config.Bind("Debug", "LogVoiceStats", true,
             "Log voice frames sent/received every 5 seconds while in a room.");
 
-        var h = new Harmony("com.voicemodder.photonvoicefix");
-        h.Patch(AccessTools.Method(typeof(VoiceConnection), "Init"),
+        var harmony = new Harmony("com.voicemodder.photonvoicefix");
+        harmony.Patch(AccessTools.Method(typeof(VoiceConnection), "Init"),
             prefix: new HarmonyMethod(typeof(VoicePatches), nameof(VoicePatches.InitPrefix)));
-        h.Patch(AccessTools.Method(typeof(LoadBalancingTransport), "SendFrame"),
+        harmony.Patch(AccessTools.Method(typeof(LoadBalancingTransport), "SendFrame"),
             prefix: new HarmonyMethod(typeof(VoicePatches), nameof(VoicePatches.SendFramePrefix)));
-        h.Patch(AccessTools.Method(typeof(LoadBalancingTransport2), "buildFrameMessage"),
+        harmony.Patch(AccessTools.Method(typeof(LoadBalancingTransport2), "buildFrameMessage"),
             postfix: new HarmonyMethod(typeof(VoicePatches), nameof(VoicePatches.BuildFramePostfix)));
-        h.Patch(AccessTools.Method(typeof(LoadBalancingTransport2), "onEventActionVoiceClient"),
+        harmony.Patch(AccessTools.Method(typeof(LoadBalancingTransport2), "onEventActionVoiceClient"),
             prefix: new HarmonyMethod(typeof(VoicePatches), nameof(VoicePatches.OnEventPrefix)));
-        h.Patch(AccessTools.PropertySetter(typeof(LocalVoice), "TransmitEnabled"),
+        harmony.Patch(AccessTools.PropertySetter(typeof(LocalVoice), "TransmitEnabled"),
             prefix: new HarmonyMethod(typeof(VoicePatches), nameof(VoicePatches.TransmitPrefix)),
             postfix: new HarmonyMethod(typeof(VoicePatches), nameof(VoicePatches.TransmitPostfix)));
         Log.LogInfo("VoiceFix 2.1.1 active (ForceSequencedDelivery=" + ForceSequenced.Value + ")");
